@@ -275,7 +275,7 @@ namespace Briraria.Platform.Daemon.Services
                     var daemonSetting = context.CreateAppHostConfigDaemonType();
                     daemonSetting.IsnDaemonTypeVersion = version.IsnDaemonTypeVersion.Value;
 
-                    appHostConfig.AppHostConfigDaemonTypes.Add(daemonSetting);
+                    ((ICollection<IAppHostConfigDaemonType>)appHostConfig.AppHostConfigDaemonTypes).Add(daemonSetting);
                 }
                 
                 context.Add(appHostConfig);

@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
 using Briraria.Platform.Storage.Threading;
 using System.Collections.Generic;
-using Briraria.Platform.Storage.Extensions;
 
 namespace Briraria.Platform.Daemon.Services
 {
@@ -61,7 +60,7 @@ namespace Briraria.Platform.Daemon.Services
                 // still hold binds.
                 var bindedHostsIsns = await context.AppHostAssignedInstances
                     .Where(assigned => assigned.IsnAppHostVirtual == isnHostVirtual
-                        && assigned.AppHostInstance.AppHostConfigs.OrderByDescending(config => config.CreatedAt).FirstOrDefault().AppHostPulse.Status == Tenant.Enums.StatusType.Active)
+                        && assigned.AppHostInstance.AppHostConfigs.OrderByDescending(config => config.CreatedAt).FirstOrDefault().AppHostPulse.Status == StatusType.Active)
                     .Select(assigned => assigned.IsnAppHostInstance)
                     .ToListAsync();
 

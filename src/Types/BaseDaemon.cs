@@ -216,7 +216,7 @@ public abstract class BaseDaemon : IDaemon
 			MarkInfoMessage(Resources.DaemonCancelMessage ?? "");
 
 			// System jobs go back to Initialized with cleared dates instead of staying Stopped.
-			if (CurrentInstance?.VirtualInstance?.Info?.Kind == DaemonKindType.System)
+			if (CurrentInstance?.VirtualInstance?.Info.Kind == DaemonKindType.System)
 			{
 				ResetInstance();
 			}
@@ -237,7 +237,7 @@ public abstract class BaseDaemon : IDaemon
 
 			MarkInfoMessage(Resources.DaemonCancelMessage ?? "");
 
-			if (CurrentInstance?.VirtualInstance?.Info?.Kind == DaemonKindType.System)
+			if (CurrentInstance?.VirtualInstance?.Info.Kind == DaemonKindType.System)
 			{
 				ResetInstance();
 			}
@@ -271,7 +271,7 @@ public abstract class BaseDaemon : IDaemon
 			CurrentInstance.CurrentErrorMessage = ex.Message;
 			
 			// System jobs are reset even on failure; other kinds stay in Error.
-			if (CurrentInstance?.VirtualInstance?.Info?.Kind == DaemonKindType.System)
+			if (CurrentInstance?.VirtualInstance?.Info.Kind == DaemonKindType.System)
 			{
 				ResetInstance();
 			}
