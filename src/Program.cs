@@ -25,7 +25,7 @@ builder.Services.AddScoped<IDaemonContext>(sp => sp.GetRequiredService<DaemonCon
 builder.Services.AddScoped<IDbContext>(sp => sp.GetRequiredService<DaemonContext>());
 builder.Services.AddDbContext<AppSettingsContext>(options => options.UseNpgsql(connectionString));
 builder.Services.AddScoped<IAppSettingsContext>(sp => sp.GetRequiredService<AppSettingsContext>());
-builder.Services.AddScoped<IAppSettingsService, AppSettingsService>();
+builder.Services.AddSingleton<IAppSettingsService, AppSettingsService>();
 builder.Services.AddSingleton<AppSettingsTypeMappingService>();
 builder.Services.AddScoped<IMiddlewareContextFactory, MiddlewareContextFactory>();
 builder.Services.AddSingleton<IDbDateTime, DbDateTime>();
@@ -38,12 +38,12 @@ builder.Services.AddHttpClient();
 // Сервисы модуля демонов
 builder.Services.AddSingleton<IAppHostService, AppHostService>();
 builder.Services.AddSingleton<IDaemonBindingService, DaemonBindingService>();
-builder.Services.AddScoped<IDaemonConfigurationService, DaemonConfigurationService>();
+builder.Services.AddSingleton<IDaemonConfigurationService, DaemonConfigurationService>();
 builder.Services.AddSingleton<IDaemonService, DaemonService>();
 builder.Services.AddSingleton<IDaemonDomainService, DaemonDomainService>();
-builder.Services.AddScoped<IDaemonExportInfoService, DaemonExportInfoService>();
+builder.Services.AddSingleton<IDaemonExportInfoService, DaemonExportInfoService>();
 builder.Services.AddSingleton<IDaemonInteractionService, DaemonInteractionService>();
-builder.Services.AddScoped<IDaemonMutationService, DaemonMutationService>();
+builder.Services.AddSingleton<IDaemonMutationService, DaemonMutationService>();
 builder.Services.AddSingleton<IDaemonHost, DaemonHost>();
 builder.Services.AddHostedService<DaemonHostWrapper>();
 builder.Services.AddControllers().AddApplicationPart(typeof(DaemonHost).Assembly);

@@ -323,9 +323,8 @@ public abstract class BaseDaemon : IDaemon
             await Task.Delay(1000);
         }
 
-        // Restarts on the token of the source just cancelled, so the new linked source is already
-        // cancelled.
-        await StartDaemonAsync(CancellationToken.Token);
+        // Restarts on the virtual host's token: the source just cancelled would cancel the new run at once.
+        await StartDaemonAsync(CurrentInstance.VirtHost.CancellationToken);
     }
 
     /// <summary>
@@ -345,7 +344,7 @@ public abstract class BaseDaemon : IDaemon
         // Cuts short the delay in WaitAsync so a waiting job launches now.
         WaiterCancellationToken.Cancel();
         
-        await StartDaemonAsync(CancellationToken.Token);
+        await StartDaemonAsync(CurrentInstance.VirtHost.CancellationToken);
         
         // A job that was Stopped is run once and then returned to Stopped; a Waiting job keeps its
         // normal cycle.

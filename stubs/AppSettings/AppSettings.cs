@@ -5,6 +5,7 @@ using System.Text.Json;
 using Briraria.Platform.AppSettings.Entities;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Briraria.Platform.AppSettings.Entities
 {
@@ -78,11 +79,11 @@ namespace Briraria.Platform.AppSettings
 
     public class AppSettingsService : IAppSettingsService
     {
-        private readonly AppSettingsContext _db;
+        private readonly IServiceScopeFactory _scopeFactory;
 
-        public AppSettingsService(AppSettingsContext db)
+        public AppSettingsService(IServiceScopeFactory scopeFactory)
         {
-            _db = db;
+            _scopeFactory = scopeFactory;
         }
 
         public async Task<T> GetAsync<T>() where T : class
@@ -92,23 +93,27 @@ namespace Briraria.Platform.AppSettings
 
         public async Task<object> GetAsync(Type type, string instance = "Default")
         {
-            var rows = await Rows(type).Where(s => s.Instance == instance).ToListAsync();
+            using var scope = _scopeFactory.CreateScope();
+            var rows = await Rows(scope, type).Where(s => s.Instance == instance).ToListAsync();
             return rows.Count == 0 ? null : Read(type, rows);
         }
 
         public async Task<Dictionary<string, object>> GetListAsync(Type type)
         {
-            var rows = await Rows(type).ToListAsync();
+            using var scope = _scopeFactory.CreateScope();
+            var rows = await Rows(scope, type).ToListAsync();
             return rows.GroupBy(s => s.Instance).ToDictionary(g => g.Key, g => Read(type, g));
         }
 
         public async Task SetAsync(object settings, MutationContext context, string instance = "Default")
         {
             var type = settings.GetType();
-            _db.Settings.RemoveRange(await Rows(type).Where(s => s.Instance == instance).ToListAsync());
+            using var scope = _scopeFactory.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<AppSettingsContext>();
+            db.Settings.RemoveRange(await Rows(scope, type).Where(s => s.Instance == instance).ToListAsync());
             foreach (var property in Properties(type))
             {
-                _db.Settings.Add(new AppSetting
+                db.Settings.Add(new AppSetting
                 {
                     Namespace = type.Namespace,
                     Typename = type.Name,
@@ -119,17 +124,18 @@ namespace Briraria.Platform.AppSettings
                     Timestamp = DateTime.UtcNow
                 });
             }
-            await _db.SaveChangesAsync(context?.CancellationToken ?? default);
+            await db.SaveChangesAsync(context?.CancellationToken ?? default);
         }
 
         public async Task DeleteAsync(Type type, MutationContext context, string instance = "Default")
         {
-            await Rows(type).Where(s => s.Instance == instance).ExecuteDeleteAsync(context?.CancellationToken ?? default);
+            using var scope = _scopeFactory.CreateScope();
+            await Rows(scope, type).Where(s => s.Instance == instance).ExecuteDeleteAsync(context?.CancellationToken ?? default);
         }
 
-        private IQueryable<AppSetting> Rows(Type type)
+        private static IQueryable<AppSetting> Rows(IServiceScope scope, Type type)
         {
-            return _db.Settings.Where(s => s.Namespace == type.Namespace && s.Typename == type.Name);
+            return scope.ServiceProvider.GetRequiredService<AppSettingsContext>().Settings.Where(s => s.Namespace == type.Namespace && s.Typename == type.Name);
         }
 
         private static IEnumerable<PropertyInfo> Properties(Type type)
