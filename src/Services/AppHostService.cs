@@ -392,8 +392,9 @@ namespace Briraria.Platform.Daemon.Services
                 try
                 {
                     // The sender's own pulse is excluded, so a host reporting now is never marked
-                    // inactive by its own heartbeat.
-                    foreach (var p in context.AppHostPulses.Where(p => p.IsnAppHostConfig != pulse.IsnAppHostConfig && p.Status == StatusType.Active))
+                    // inactive by its own heartbeat. The pulses are read in full first: PostgreSQL
+                    // runs one command at a time on a connection, and the loop queries again.
+                    foreach (var p in context.AppHostPulses.Where(p => p.IsnAppHostConfig != pulse.IsnAppHostConfig && p.Status == StatusType.Active).ToList())
                     {
                         // A host becomes inactive once its silence reaches the delay in seconds,
                         // not just when it exceeds it. With the default of 300, a last pulse at
