@@ -1,0 +1,102 @@
+using Briraria.Platform.Daemon.Enums;
+using Briraria.Platform.Daemon.Example;
+using Briraria.Platform.Daemon.Interfaces.Services;
+using Briraria.Platform.Daemon.Types;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Briraria.Platform.Daemon.Tests;
+
+/// <summary>
+/// What the host does by itself: its pulse, the self-starting and scheduled daemons, errors, and the rules that decide
+/// where a daemon runs.
+/// </summary>
+public class HostTests
+{
+    [Fact]
+    public async Task StartUp_RegistersHostAndTypes_KeepsItsPulse_AndRepeatsTheSelfStartingDaemon()
+    {
+        await using var host = await new HostFactory().StartAsync();
+        var repeating = host.Instance<RepeatingDaemon>();
+
+        await HostFactory.WaitUntil(() => repeating.CurrentMessage?.Contains("Итерация 2") == true, 10);
+
+        var running = Assert.Single(await host.Services.GetRequiredService<IAppHostService>().GetRunningAppHostConfigsAsync());
+        Assert.Equal(StatusType.Active, running.AppHostPulse.Status);
+        Assert.Equal(host.DaemonHost.Config.RunID.ToString(), running.AppHostPulse.RunId);
+        Assert.InRange(running.AppHostPulse.Pulse, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+        Assert.Equal(host.DaemonHost.Types.Count(), running.AppHostConfigDaemonTypes.Count());
+        Assert.Equal(DaemonState.Initialized, host.Instance<ParentDaemon>().DaemonState);
+        Assert.DoesNotContain(host.DaemonHost.VirtualHosts.Values.Single().Instances.Values, i => i.VirtualInstance.Info.Kind == DaemonKindType.Child);
+        Assert.Contains(await host.Services.GetRequiredService<IDaemonBindingService>().GetAllHostBinds(host.DaemonHost.HostInstance.IsnAppHostInstance.Value),
+            b => b.IsnDaemonInstance == repeating.VirtualInstance.IsnDaemonInstance);
+    }
+
+    [Fact]
+    public async Task ScheduleDaemon_RunsWhenItsLaunchDateComes()
+    {
+        await using var host = await new HostFactory().StartAsync();
+        var schedule = host.Instance<ScheduleDaemon>();
+        Assert.Null(schedule.NextLaunchDate);
+
+        await host.PostAsync("/DaemonHost/SetScheduleNextLaunchTime", new DaemonInstancesShedule { InstancesGuids = [schedule.GUID], Schedule = "* * * * * *" });
+
+        await HostFactory.WaitUntil(() => schedule.CurrentMessage?.Contains("Выполнено по расписанию") == true, 10);
+    }
+
+    [Fact]
+    public async Task FailingDaemon_EndsInErrorWithItsMessage_InTheErrorContainer()
+    {
+        await using var host = await new HostFactory().StartAsync();
+        var failing = host.Instance<FailingDaemon>();
+
+        await host.PostAsync($"/DaemonHost/StartDaemonsOnVirtual?virtualId={host.VirtualHostId}", new[] { failing.GUID });
+        await HostFactory.WaitUntil(() => failing.DaemonState == DaemonState.Error);
+
+        var listed = (await host.InstancesAsync()).Single(d => d.DaemonInstance.GUID == failing.GUID).DaemonInstance;
+        Assert.EndsWith("Пример ошибки демона", listed.ErrorMessage);
+        var error = Assert.Single(host.DaemonHost.DaemonErrorContainer.Errors);
+        Assert.Equal(("Демон с ошибкой", "@System", host.VirtualHostId), (error.DaemonName, error.VirtHostName, error.VirtHostId));
+    }
+
+    [Fact]
+    public async Task DisallowedDaemon_IsNotStartedByTheHost()
+    {
+        await using var host = await new HostFactory().StartAsync();
+        var isn = host.Instance<RepeatingDaemon>().VirtualInstance.IsnDaemonInstance;
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<IDaemonContext>();
+            (await context.DaemonInstances.SingleAsync(i => i.IsnDaemonInstance == isn)).Allowed = AllowedType.Disallowed;
+            await context.SaveChangesAsync();
+        }
+
+        await host.DaemonHost.ReloadAllHosts();
+        await Task.Delay(2500);
+
+        var repeating = host.Instance<RepeatingDaemon>();
+        Assert.Equal(AllowedType.Disallowed, repeating.VirtualInstance.Allowed);
+        Assert.Equal(DaemonState.Initialized, repeating.DaemonState);
+        Assert.Null(repeating.CurrentMessage);
+    }
+
+    [Fact]
+    public async Task SecondProgram_TakesOverTheStandbyDaemonOnlyWhenTheFirstStops()
+    {
+        await using var first = await new HostFactory().StartAsync();
+        await using var second = await new HostFactory(first.ConnectionString).StartAsync();
+        var firstRepeating = first.Instance<RepeatingDaemon>();
+        var secondRepeating = second.Instance<RepeatingDaemon>();
+
+        Assert.Equal(first.VirtualHostId, second.VirtualHostId);
+        Assert.NotEqual(first.DaemonHost.HostInstance.IsnAppHostInstance, second.DaemonHost.HostInstance.IsnAppHostInstance);
+        await HostFactory.WaitUntil(() => firstRepeating.CurrentMessage?.Contains("Итерация 2") == true, 10);
+        Assert.Null(secondRepeating.CurrentMessage);
+        Assert.Equal(2, (await first.Services.GetRequiredService<IAppHostService>().GetRunningAppHostConfigsAsync()).Count());
+
+        await first.PostAsync("/DaemonHost/StopDaemonHost");
+
+        await HostFactory.WaitUntil(() => secondRepeating.CurrentMessage?.Contains("Итерация 1") == true, 15);
+        Assert.Equal(DaemonState.Stopped, firstRepeating.DaemonState);
+    }
+}
