@@ -60,7 +60,7 @@ public class ControllerTests : IAsyncLifetime
 
         foreach (var listing in new[] { byVirtual, byList, all })
         {
-            Assert.Equal(6, listing.Count);
+            Assert.Equal(7, listing.Count);
             Assert.DoesNotContain(listing, d => d.DaemonInstance.TypeName == typeof(ChildDaemon).FullName);
             var parent = listing.Single(d => d.DaemonInstance.TypeName == typeof(ParentDaemon).FullName);
             var child = Assert.Single(parent.DaemonChildrenInstances);
@@ -92,7 +92,7 @@ public class ControllerTests : IAsyncLifetime
     {
         var types = await _host.GetAsync<List<TypeInfoVM>>("/DaemonHost/GetAllDaemonsTypes");
 
-        Assert.Equal(7, types.Count);
+        Assert.Equal(8, types.Count);
         var schedule = types.Single(t => t.TypeName == typeof(ScheduleDaemon).FullName);
         Assert.Equal(DaemonKindType.Schedule, schedule.Kind);
         Assert.Equal(typeof(ScheduleJobConfig).FullName, schedule.JobConfigurationTypeName);
@@ -105,7 +105,7 @@ public class ControllerTests : IAsyncLifetime
         var before = _host.Instance<LongDaemon>();
 
         await _host.PostAsync("/DaemonHost/ReloadAllHosts");
-        await HostFactory.WaitUntil(() => _host.DaemonHost.VirtualHosts.Values.Any(v => v.Instances.Count == 6 && !v.Instances.ContainsKey(before.GUID)));
+        await HostFactory.WaitUntil(() => _host.DaemonHost.VirtualHosts.Values.Any(v => v.Instances.Count == 7 && !v.Instances.ContainsKey(before.GUID)));
 
         var after = _host.Instance<LongDaemon>();
         Assert.NotEqual(before.GUID, after.GUID);

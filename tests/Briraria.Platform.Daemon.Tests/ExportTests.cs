@@ -99,10 +99,10 @@ public class ExportTests : IAsyncLifetime
         var noVirtual = await Interaction.GetDaemonInstancesFromVirtualAsync(999);
         var byHost = await Interaction.GetAllDaemonInstancesFromHostAsync(Isn(_second), "Briraria.Platform.Daemon.Example");
 
-        Assert.Equal(12, all.Count);
+        Assert.Equal(14, all.Count);
         Assert.Equal(2, all.Select(d => d.DaemonInstance.HostInstanceIsn).Distinct().Count());
         Assert.Equal(2, byVirtual.Count());
-        Assert.Equal(12, byList.Count());
+        Assert.Equal(14, byList.Count());
         Assert.Empty(noVirtual);
         Assert.Equal(4, byHost.Count());
         Assert.All(byHost, d => Assert.Equal(Isn(_second), d.DaemonInstance.HostInstanceIsn));
@@ -141,6 +141,6 @@ public class ExportTests : IAsyncLifetime
 
         Assert.Equal(_second.CreateClient().BaseAddress.ToString().TrimEnd('/'), url);
         Assert.Equal(string.Empty, await Interaction.GetHostUrlAsync(999));
-        Assert.Equal(7, types.Count());
+        Assert.Equal(8, types.Count());
     }
 }

@@ -4,6 +4,7 @@ using Briraria.Platform.Daemon.Interfaces.Services;
 using Briraria.Platform.Daemon.Types;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 
 namespace Briraria.Platform.Daemon.Tests;
 
@@ -57,6 +58,52 @@ public class HostTests
         Assert.EndsWith("Пример ошибки демона", listed.ErrorMessage);
         var error = Assert.Single(host.DaemonHost.DaemonErrorContainer.Errors);
         Assert.Equal(("Демон с ошибкой", "@System", host.VirtualHostId), (error.DaemonName, error.VirtHostName, error.VirtHostId));
+    }
+
+    [Fact]
+    public async Task ClosedDatabase_ResetsAndHoldsOrdinaryDaemons_WhileTechnologicOnesWorkOn()
+    {
+        await using var host = await new HostFactory().StartAsync();
+        var ordinary = host.Instance<LongDaemon>();
+        var technologic = host.Instance<TechnologicDaemon>();
+        await host.PostAsync($"/DaemonHost/StartDaemonsOnVirtual?virtualId={host.VirtualHostId}", new[] { ordinary.GUID });
+        await HostFactory.WaitUntil(() => ordinary.DaemonState == DaemonState.Running && technologic.DaemonState == DaemonState.Running);
+        var database = new NpgsqlConnectionStringBuilder(host.ConnectionString).Database;
+
+        await Admin(host, $"ALTER DATABASE \"{database}\" ALLOW_CONNECTIONS false", database);
+        try
+        {
+            Assert.True(await host.DaemonHost.IsDbClosed());
+            await HostFactory.WaitUntil(() => ordinary.DaemonState == DaemonState.Initialized);
+            await ordinary.Instance.StartDaemonAsync(host.DaemonHost.CancellationToken);
+            await Task.Delay(500);
+            Assert.Equal(DaemonState.Initialized, ordinary.DaemonState);
+            Assert.Equal(DaemonState.Running, technologic.DaemonState);
+        }
+        finally
+        {
+            await Admin(host, $"ALTER DATABASE \"{database}\" ALLOW_CONNECTIONS true", database);
+        }
+        Assert.False(await host.DaemonHost.IsDbClosed());
+    }
+
+    /// <summary>
+    /// Runs a statement on the server's own database and drops the connections to the test database.
+    /// </summary>
+    private static async Task Admin(HostFactory host, string statement, string database)
+    {
+        var builder = new NpgsqlConnectionStringBuilder(host.ConnectionString) { Database = "postgres", Pooling = false };
+        await using var connection = new NpgsqlConnection(builder.ConnectionString);
+        await connection.OpenAsync();
+        await using (var command = new NpgsqlCommand(statement, connection))
+        {
+            await command.ExecuteNonQueryAsync();
+        }
+        await using (var terminate = new NpgsqlCommand("SELECT pg_terminate_backend(pid) FROM pg_stat_activity WHERE datname = @database", connection))
+        {
+            terminate.Parameters.AddWithValue("database", database);
+            await terminate.ExecuteNonQueryAsync();
+        }
     }
 
     [Fact]

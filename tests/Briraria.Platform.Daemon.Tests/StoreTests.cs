@@ -183,10 +183,10 @@ public class StoreTests : IAsyncLifetime
         Assert.Equal(_host.Instance<LongDaemon>().VirtualInstance.IsnDaemonInstance, (await daemons.GetDaemonInstanceAsync(type, _host.VirtualHostId)).Single().IsnDaemonInstance);
         Assert.Equal(version.IsnDaemonTypeVersion, (await daemons.GetOrCreateDaemonTypeVersionAsync(type, info)).IsnDaemonTypeVersion);
         Assert.Equal(("7", AllowedType.Disallowed), (instance.DaemonInstanceId, instance.Allowed));
-        Assert.Equal(6, (await daemons.GetAllDaemonInstanceAsync(_host.VirtualHostId)).Count());
+        Assert.Equal(7, (await daemons.GetAllDaemonInstanceAsync(_host.VirtualHostId)).Count());
 
         await daemons.SetDaemonInstanceHostAsync(instance.IsnDaemonInstance.Value, _host.VirtualHostId);
-        Assert.Equal(7, (await daemons.GetAllDaemonInstanceAsync(_host.VirtualHostId)).Count());
+        Assert.Equal(8, (await daemons.GetAllDaemonInstanceAsync(_host.VirtualHostId)).Count());
         Assert.Empty(await daemons.GetAllDaemonInstanceAsync(target.IsnAppHostVirtual.Value));
     }
 

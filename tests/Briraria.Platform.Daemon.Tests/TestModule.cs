@@ -12,6 +12,7 @@ public class TestRegistrator : DaemonRegistrator
     {
         yield return new TypeInfo(typeof(ConfiguredDaemon), "Tests", "Демон с настройками", MultiInstanceType.Parallel, DaemonKindType.Manual, DaemonConfigType.UserConfig, typeof(DefaultSettings), typeof(JobSettings));
         yield return new TypeInfo(typeof(LongDaemon), "Tests", "Долгий демон", MultiInstanceType.Parallel, DaemonKindType.Manual, DaemonConfigType.AutoConfig);
+        yield return new TypeInfo(typeof(TechnologicDaemon), "Tests", "Технологический демон", MultiInstanceType.Parallel, DaemonKindType.Technologic, DaemonConfigType.AutoConfig);
     }
 }
 
@@ -55,4 +56,11 @@ public class LongDaemon : BaseDaemon
             await Task.Delay(100);
         }
     }
+}
+
+/// <summary>
+/// Works until it is stopped, whether the database is open or not.
+/// </summary>
+public class TechnologicDaemon : LongDaemon
+{
 }
