@@ -59,7 +59,7 @@ namespace Briraria.Platform.Daemon.Host
 
         /// <summary>
         /// Запускает экземпляр, если он разрешен и по правилам множественного запуска должен работать на этом хосте.
-        /// Демон по расписанию запускается, только когда наступило время его запуска.
+        /// Демон по расписанию запускается, только когда наступило время его запуска, один раз на это время.
         /// </summary>
         public async Task StartInstance(DaemonInstanceInfo di, DaemonDomainOptions options)
         {
@@ -89,7 +89,7 @@ namespace Briraria.Platform.Daemon.Host
                 {
                     await di.Instance.SetScheduleNextLaunchTimeAsync();
                 }
-                if (di.NextLaunchDate == null || di.NextLaunchDate > DateTime.Now)
+                if (di.NextLaunchDate == null || di.NextLaunchDate > DateTime.Now || di.LastLaunchDate >= di.NextLaunchDate)
                 {
                     return;
                 }

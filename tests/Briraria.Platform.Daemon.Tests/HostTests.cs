@@ -34,7 +34,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task ScheduleDaemon_RunsWhenItsLaunchDateComes()
+    public async Task ScheduleDaemon_RunsOnceWhenItsLaunchDateComes()
     {
         await using var host = await new HostFactory().StartAsync();
         var schedule = host.Instance<ScheduleDaemon>();
@@ -43,6 +43,8 @@ public class HostTests
         await host.PostAsync("/DaemonHost/SetScheduleNextLaunchTime", new DaemonInstancesShedule { InstancesGuids = [schedule.GUID], Schedule = "* * * * * *" });
 
         await HostFactory.WaitUntil(() => schedule.CurrentMessage?.Contains("Выполнено по расписанию") == true, 10);
+        await Task.Delay(2500);
+        Assert.Single(schedule.CurrentMessage.Split('\n'), m => m.Contains("Выполнено по расписанию"));
     }
 
     [Fact]
