@@ -32,6 +32,11 @@ namespace Briraria.Platform.Daemon.Host
         private readonly ILogger _logger;
         private readonly IHostApplicationLifetime _lifetime;
 
+        /// <summary>
+        /// Зарегистрированные в БД типы демонов по имени класса
+        /// </summary>
+        private readonly Dictionary<string, IDaemonType> _daemonTypes = new();
+
         public DaemonHost(IServiceProvider serviceProvider, ILoggerFactory loggerFactory, IHostApplicationLifetime lifetime)
         {
             ServiceProvider = serviceProvider;
@@ -137,6 +142,7 @@ namespace Briraria.Platform.Daemon.Host
             {
                 var group = await daemonService.GetOrCreateDaemonGroupAsync(typeInfo.Group);
                 var daemonType = await daemonService.GetOrCreateDaemonTypeAsync(group, typeInfo);
+                _daemonTypes[typeInfo.Type.FullName] = daemonType;
                 versions.Add(await daemonService.GetOrCreateDaemonTypeVersionAsync(daemonType, typeInfo));
             }
 
@@ -180,8 +186,7 @@ namespace Briraria.Platform.Daemon.Host
 
             foreach (var typeInfo in Types.Where(t => t.Kind != DaemonKindType.Child && instances.All(i => i.DaemonType.ClassName != t.Type.FullName)))
             {
-                var group = await daemonService.GetOrCreateDaemonGroupAsync(typeInfo.Group);
-                var daemonType = await daemonService.GetOrCreateDaemonTypeAsync(group, typeInfo);
+                var daemonType = _daemonTypes[typeInfo.Type.FullName];
                 var instance = await daemonService.CreateDaemonInstanceAsync(daemonType, virtualHost.Id, "Default");
                 instance.DaemonType = daemonType;
                 instances.Add(instance);

@@ -83,10 +83,14 @@ namespace Briraria.Platform.Daemon.Services
         /// </summary>
         public async Task<string> GetHostUrlAsync(long hostIsn)
         {
-            var config = (await _appHostService.GetRunningAppHostConfigsAsync())
+            return HostUrl((await _appHostService.GetRunningAppHostConfigsAsync())
                 .Where(c => c.IsnAppHostInstance == hostIsn)
                 .OrderBy(c => c.CreatedAt)
-                .LastOrDefault();
+                .LastOrDefault());
+        }
+
+        private string HostUrl(IAppHostConfig config)
+        {
             if (config == null)
             {
                 return string.Empty;
@@ -119,16 +123,11 @@ namespace Briraria.Platform.Daemon.Services
         private async Task<List<string>> GetHostUrlsAsync(long? virtualId)
         {
             var urls = new List<string>();
-            foreach (var hostIsn in (await _appHostService.GetRunningAppHostConfigsAsync()).Select(c => c.IsnAppHostInstance).Distinct())
+            foreach (var config in await _appHostService.GetRunningAppHostConfigsAsync())
             {
-                if (virtualId != null && !(await _appHostService.GetAppHostAssignedInstanceAsync(hostIsn)).Any(a => a.IsnAppHostVirtual == virtualId))
+                if (virtualId == null || (await _appHostService.GetAppHostAssignedInstanceAsync(config.IsnAppHostInstance)).Any(a => a.IsnAppHostVirtual == virtualId))
                 {
-                    continue;
-                }
-                var url = await GetHostUrlAsync(hostIsn);
-                if (!string.IsNullOrEmpty(url))
-                {
-                    urls.Add(url);
+                    urls.Add(HostUrl(config));
                 }
             }
             return urls;
