@@ -130,7 +130,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task SecondProgram_TakesOverTheStandbyDaemonOnlyWhenTheFirstStops()
+    public async Task SecondProgram_RunsParallelDaemons_AndTakesOverTheStandbyOneOnlyWhenTheFirstStops()
     {
         await using var first = await new HostFactory().StartAsync();
         await using var second = await new HostFactory(first.ConnectionString).StartAsync();
@@ -141,6 +141,7 @@ public class HostTests
         Assert.NotEqual(first.DaemonHost.HostInstance.IsnAppHostInstance, second.DaemonHost.HostInstance.IsnAppHostInstance);
         await HostFactory.WaitUntil(() => firstRepeating.CurrentMessage?.Contains("Итерация 2") == true, 10);
         Assert.Null(secondRepeating.CurrentMessage);
+        await HostFactory.WaitUntil(() => first.Instance<TechnologicDaemon>().DaemonState == DaemonState.Running && second.Instance<TechnologicDaemon>().DaemonState == DaemonState.Running);
         Assert.Equal(2, (await first.Services.GetRequiredService<IAppHostService>().GetRunningAppHostConfigsAsync()).Count());
 
         await first.PostAsync("/DaemonHost/StopDaemonHost");
