@@ -115,13 +115,7 @@ namespace Briraria.Platform.Host.Module.Daemons
     {
         protected Daemon(ILogger logger, IStringLocalizerFactory localizerFactory, DaemonHostOptions options, ILogContext logContext)
         {
-            Logger = logger;
-            Options = options;
         }
-
-        protected ILogger Logger { get; }
-
-        protected DaemonHostOptions Options { get; }
     }
 }
 
