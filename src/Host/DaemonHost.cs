@@ -262,6 +262,10 @@ namespace Briraria.Platform.Daemon.Host
 
         public async Task StopHost()
         {
+            if (Config.State == DaemonHostState.Stopped)
+            {
+                return;
+            }
             var wasRunning = Config.State == DaemonHostState.Running;
             Config.State = DaemonHostState.Stopped;
             foreach (var virtualHost in VirtualHosts.Values)

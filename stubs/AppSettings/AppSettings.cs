@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json;
 using Briraria.Platform.AppSettings.Entities;
 using Briraria.Platform.Storage.Middleware;
+using Briraria.Platform.Storage.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -110,6 +111,9 @@ namespace Briraria.Platform.AppSettings
             var type = settings.GetType();
             using var scope = _scopeFactory.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<AppSettingsContext>();
+            // Writers of the same settings instance take turns, so the rows of one replace the other's.
+            await using var transaction = await db.Database.BeginTransactionAsync();
+            await DbLock.GetAsync(db.Database, $"AppSettings#{type.FullName}#{instance}");
             db.Settings.RemoveRange(await Rows(scope, type).Where(s => s.Instance == instance).ToListAsync());
             foreach (var property in Properties(type))
             {
@@ -125,6 +129,7 @@ namespace Briraria.Platform.AppSettings
                 });
             }
             await db.SaveChangesAsync(context?.CancellationToken ?? default);
+            await transaction.CommitAsync();
         }
 
         public async Task DeleteAsync(Type type, MutationContext context, string instance = "Default")

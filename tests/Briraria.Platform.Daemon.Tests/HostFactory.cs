@@ -67,7 +67,7 @@ public class HostFactory : WebApplicationFactory<Program>
     }
 
     /// <summary>
-    /// Starts the program and waits until its host has built its virtual hosts.
+    /// Starts the program and waits until its host has built its virtual hosts and sent its first pulse.
     /// </summary>
     public async Task<HostFactory> StartAsync()
     {
@@ -77,6 +77,11 @@ public class HostFactory : WebApplicationFactory<Program>
             Running.Add(this);
         }
         await WaitUntil(() => DaemonHost.Config.State == DaemonHostState.Running);
+        var hosts = Services.GetRequiredService<Interfaces.Services.IAppHostService>();
+        while (!(await hosts.GetRunningAppHostConfigsAsync()).Any(c => c.IsnAppHostConfig == DaemonHost.HostConfig.IsnAppHostConfig))
+        {
+            await Task.Delay(100);
+        }
         return this;
     }
 
