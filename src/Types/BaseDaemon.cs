@@ -347,10 +347,12 @@ public abstract class BaseDaemon : IDaemon
         await StartDaemonAsync(CurrentInstance.VirtHost.CancellationToken);
         
         // A job that was Stopped is run once and then returned to Stopped; a Waiting job keeps its
-        // normal cycle.
+        // normal cycle. The run marks Running only after it yields, so a run that holds the
+        // semaphore while the state still reads Stopped is waited for too.
         if (daemonIsStopped)
         {
-	        while (CurrentInstance.DaemonState == DaemonState.Running)
+	        while (CurrentInstance.DaemonState == DaemonState.Running
+	               || CurrentInstance.DaemonState == DaemonState.Stopped && _executionSemaphore.CurrentCount == 0)
 	        {
 		        await Task.Delay(1000);
 	        }

@@ -170,7 +170,12 @@ public class ControllerTests : IAsyncLifetime
 
         await Post("RunNowDaemonsOnVirtual", info.GUID);
 
-        await HostFactory.WaitUntil(() => info.CurrentMessage.Split('\n').Last(m => m.Contains("Итерация")) != last);
+        Assert.NotEqual(last, info.CurrentMessage.Split('\n').Last(m => m.Contains("Итерация")));
+        await HostFactory.WaitUntil(() => info.DaemonState == DaemonState.Stopped);
+        var once = info.CurrentMessage.Split('\n').Last(m => m.Contains("Итерация"));
+        await Task.Delay(3000);
+        Assert.Equal(DaemonState.Stopped, info.DaemonState);
+        Assert.Equal(once, info.CurrentMessage.Split('\n').Last(m => m.Contains("Итерация")));
     }
 
     [Fact]
