@@ -46,7 +46,7 @@ builder.Services.AddSingleton<IDaemonInteractionService, DaemonInteractionServic
 builder.Services.AddSingleton<IDaemonMutationService, DaemonMutationService>();
 builder.Services.AddSingleton<IDaemonHost, DaemonHost>();
 builder.Services.AddHostedService<DaemonHostWrapper>();
-builder.Services.AddControllers().AddApplicationPart(typeof(DaemonHost).Assembly);
+builder.Services.AddControllers();
 
 // Модули демонов из сборок, названных в конфигурации (имя сборки или путь к dll)
 var modules = (builder.Configuration.GetSection("DaemonModules").Get<string[]>() ?? [])

@@ -136,21 +136,28 @@ namespace Briraria.Platform.Daemon.Host
 
         public string GetSetupConfig(Type type)
         {
-            var info = Virtuals.FirstOrDefault(v => v.Info.Type == type)?.Info;
-            var configurationType = info?.DefaultConfigurationType;
+            var configurationType = DefaultConfigurationType(type);
             return GetUserSetupConfig(type)
                 ?? (configurationType == null ? null : JsonSerializer.Serialize(Activator.CreateInstance(configurationType), configurationType));
         }
 
         public string GetUserSetupConfig(Type type)
         {
-            var configurationType = Virtuals.FirstOrDefault(v => v.Info.Type == type)?.Info.DefaultConfigurationType;
+            var configurationType = DefaultConfigurationType(type);
             if (configurationType == null)
             {
                 return null;
             }
             object config = DaemonsDomain.ServicesCollection.ConfigurationService.GetDaemonInstanceConfig(configurationType, "Default").GetAwaiter().GetResult();
             return config == null ? null : JsonSerializer.Serialize(config, configurationType);
+        }
+
+        /// <summary>
+        /// Тип общей конфигурации демона этого типа на хосте
+        /// </summary>
+        private Type DefaultConfigurationType(Type type)
+        {
+            return Virtuals.FirstOrDefault(v => v.Info.Type == type)?.Info.DefaultConfigurationType;
         }
 
         public Task<long> GetCurrentUserId()
