@@ -8,6 +8,7 @@ using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -418,8 +419,9 @@ namespace Briraria.Platform.Daemon.Services
 
                     await context.SaveChangesAsync();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _host.GetLogger(GetType()).LogError(ex, "Ошибка проверки пульса хостов");
                 }
             });
             
@@ -621,7 +623,10 @@ namespace Briraria.Platform.Daemon.Services
                     }
                     catch
                     {
+                        // The entities the action tracked go with the rollback, so a repeat
+                        // starts from the database alone.
                         await transaction.RollbackAsync();
+                        context.ChangeTracker.Clear();
                         throw;
                     }
                 }

@@ -48,7 +48,7 @@ namespace Briraria.Platform.Daemon.Services
 
         /// <summary>
         /// True when this host has no bindings yet, or has the fewest among the active hosts of the
-        /// virtual host. On a tie, the order of equal counts decides which single host wins.
+        /// virtual host. On a tie, the host with the lowest ISN is the single one that wins.
         /// </summary>
         public async Task<bool> HostInstanceIsUnloaded(long isnHostInstance, long isnHostVirtual)
         {
@@ -64,14 +64,15 @@ namespace Briraria.Platform.Daemon.Services
                     .Select(assigned => assigned.IsnAppHostInstance)
                     .ToListAsync();
 
-                // Only hosts with at least one bind show up here. Sorted ascending, so the first
-                // entry is the least loaded. Example: counts {7:2, 9:5} make host 7 the unloaded
-                // one.
+                // Only hosts with at least one bind show up here. Sorted ascending, and equal counts
+                // by ISN, so the first entry is the least loaded on every host that asks. Example:
+                // counts {7:2, 9:5} make host 7 the unloaded one.
                 var hostsDaemonBindCounts = await context.DaemonInstanceBinds
                     .Where(bind => bindedHostsIsns.Contains(bind.IsnAppHostInstance))
                     .GroupBy(bind => bind.IsnAppHostInstance)
                     .Select(hostGroup => new { Isn = hostGroup.Key, Count = hostGroup.Count() })
                     .OrderBy(host => host.Count)
+                    .ThenBy(host => host.Isn)
                     .ToListAsync();
 
                 // If the host is absent from the counts it has zero binds, which is a minimum. The
@@ -192,8 +193,10 @@ namespace Briraria.Platform.Daemon.Services
                 catch
                 {
                     // Rollback runs before the exception propagates. The execution strategy may
-                    // then retry.
+                    // then retry, so the entities the action tracked are dropped with it: a replay
+                    // starts from the database alone.
                     await transaction.RollbackAsync();
+                    context.ChangeTracker.Clear();
                     throw;
                 }
             });

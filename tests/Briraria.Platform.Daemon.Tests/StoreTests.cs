@@ -1,11 +1,16 @@
 using Briraria.Platform.AppSettings;
 using Briraria.Platform.Daemon.Example;
 using Briraria.Platform.Daemon.Interfaces.Services;
+using Briraria.Platform.Daemon.Services;
 using Briraria.Platform.Daemon.Settings.Daemon;
+using Briraria.Platform.Daemon.Storage;
 using Briraria.Platform.Daemon.Types;
+using Briraria.Platform.DbDateTime;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 
 namespace Briraria.Platform.Daemon.Tests;
 
@@ -142,10 +147,30 @@ public class StoreTests : IAsyncLifetime
         Assert.False(await bindings.HostInstanceIsUnloaded(OwnHost, vhost));
         Assert.True(await bindings.HostInstanceIsUnloaded(otherIsn, vhost));
 
+        await using var retried = new ServiceCollection()
+            .AddDbContext<DaemonContext>(options => options.UseNpgsql(_host.ConnectionString, npgsql => npgsql.EnableRetryOnFailure()).AddInterceptors(new FirstSaveFails()))
+            .AddScoped<IDaemonContext>(sp => sp.GetRequiredService<DaemonContext>())
+            .BuildServiceProvider();
+        await new DaemonBindingService(retried.GetRequiredService<IServiceScopeFactory>(), Service<IDbDateTime>()).PulseDaemonBinding(daemons[0], otherIsn, "retried");
+        Assert.Single(await bindings.GetAllHostBinds(otherIsn), b => b.IsnDaemonInstance == daemons[0]);
+
         await bindings.RemoveDaemonBinding(daemons[2], otherIsn);
         Assert.True(await bindings.DaemonNeedsLaunch(daemons[2], OwnHost));
         await bindings.RemoveAllHostBindings(OwnHost);
         Assert.Empty(await bindings.GetAllHostBinds(OwnHost));
+    }
+
+    /// <summary>
+    /// Fails the first save of its context with a fault that the retrying strategy takes as transient.
+    /// </summary>
+    private class FirstSaveFails : SaveChangesInterceptor
+    {
+        private int _saves;
+
+        public override ValueTask<InterceptionResult<int>> SavingChangesAsync(DbContextEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = default)
+        {
+            return _saves++ == 0 ? throw new NpgsqlException("Связь прервана", new TimeoutException()) : base.SavingChangesAsync(eventData, result, cancellationToken);
+        }
     }
 
     [Fact]
