@@ -89,7 +89,10 @@ public abstract class BaseDaemon : IDaemon
 		}
 
         // A new linked pair is built on each start; the waiter token is a child of the run token,
-        // so Stop also ends any delay in WaitAsync.
+        // so Stop also ends any delay in WaitAsync. The previous pair is disposed, which takes its
+        // registrations off the host's token.
+        CancellationToken?.Dispose();
+        WaiterCancellationToken?.Dispose();
         CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         WaiterCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken.Token);
 
@@ -316,9 +319,9 @@ public abstract class BaseDaemon : IDaemon
 
         CancellationToken.Cancel();
 
-        // Polls each second until Run marks Stopped; if the job ends in another state, such as
-        // Error or Finished, this loop does not exit.
-        while (CurrentInstance.DaemonState != DaemonState.Stopped)
+        // Polls each second until the run releases the execution semaphore, whatever state it
+        // ends in: Stopped, or Error, Finished or Initialized.
+        while (_executionSemaphore.CurrentCount == 0)
         {
             await Task.Delay(1000);
         }

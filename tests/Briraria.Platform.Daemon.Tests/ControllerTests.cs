@@ -157,6 +157,10 @@ public class ControllerTests : IAsyncLifetime
         await HostFactory.WaitUntil(() => daemon.Runs == 2);
         await Task.Delay(500);
         Assert.Equal(DaemonState.Running, info.DaemonState);
+
+        daemon.FailsWhenStopped = true;
+        await Post("TerminateDaemonsOnVirtual", info.GUID).WaitAsync(TimeSpan.FromSeconds(10));
+        await HostFactory.WaitUntil(() => daemon.Runs == 3);
     }
 
     [Fact]

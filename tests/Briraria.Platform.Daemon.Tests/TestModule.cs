@@ -47,11 +47,20 @@ public class LongDaemon : BaseDaemon
 {
     public int Runs;
 
+    /// <summary>
+    /// Ends in Error, not Stopped, once it is stopped.
+    /// </summary>
+    public bool FailsWhenStopped;
+
     protected override async Task WorkProcessAsync()
     {
         Runs++;
         while (true)
         {
+            if (FailsWhenStopped && CancellationToken.IsCancellationRequested)
+            {
+                throw new InvalidOperationException("Остановлен с ошибкой");
+            }
             CheckCancel();
             await Task.Delay(100);
         }
