@@ -502,10 +502,10 @@ namespace Briraria.Platform.Daemon.Controllers
         [SwaggerOperation(Summary = "Получить Setup конфигурацию ФЗ с типами конфигурации с виртуального хоста")]
         public ActionResult<DaemonSetupConfigVM> GetDaemonSetupConfigByTypeName(long virtualId, string typeName)
         {
-            // The indexer throws KeyNotFoundException for an unknown virtualId instead of
-            // returning 404. The type is resolved through the first instance of that type on the
-            // host. A type with no instance there gives 404 even if the host knows the type.
-            var instanceInfo = _daemonHost.VirtualHosts[virtualId].Instances.FirstOrDefault(d => d.Value.VirtualInstance.Info.Type.FullName == typeName).Value;
+            // An unknown virtualId gives 404. The type is resolved through the first instance of
+            // that type on the host. A type with no instance there gives 404 even if the host
+            // knows the type.
+            var instanceInfo = _daemonHost.VirtualHosts.GetValueOrDefault(virtualId)?.Instances.FirstOrDefault(d => d.Value.VirtualInstance.Info.Type.FullName == typeName).Value;
 
             if (instanceInfo == null)
             {
@@ -535,9 +535,9 @@ namespace Briraria.Platform.Daemon.Controllers
         [SwaggerOperation(Summary = "Получить пользовательскую UserSetup конфигурацию ФЗ с типами конфигурации с виртуального хоста")]
         public ActionResult<DaemonSetupConfigVM> GetDaemonUserSetupConfigByTypeName(long virtualId, string typeName)
         {
-            // Same lookup rules as the Setup action: an unknown virtualId throws, and a type with
-            // no instance on the host gives 404.
-            var instanceInfo = _daemonHost.VirtualHosts[virtualId].Instances.FirstOrDefault(d => d.Value.VirtualInstance.Info.Type.FullName == typeName).Value;
+            // Same lookup rules as the Setup action: an unknown virtualId, or a type with no
+            // instance on the host, gives 404.
+            var instanceInfo = _daemonHost.VirtualHosts.GetValueOrDefault(virtualId)?.Instances.FirstOrDefault(d => d.Value.VirtualInstance.Info.Type.FullName == typeName).Value;
 
             if (instanceInfo == null)
             {
