@@ -41,9 +41,9 @@ namespace Briraria.Platform.Daemon.Utils
             // Writing leaves the position at the end, so it is rewound first. Without this,
             // ReadToEnd would return an empty string.
             memory.Seek(0, SeekOrigin.Begin);
-            // StreamReader detects a byte order mark if one is present. Otherwise it assumes
-            // UTF-8, so the chosen encoding is decoded correctly.
-            StreamReader reader = new StreamReader(memory);
+            // StreamReader detects a byte order mark if one is present. Otherwise it reads the
+            // encoding the XML was written in, UTF-8 when none was chosen.
+            StreamReader reader = new StreamReader(memory, encoding ?? new UTF8Encoding());
             return reader.ReadToEnd();
          }
       }

@@ -1,3 +1,4 @@
+using System.Text;
 using Briraria.Platform.Daemon.Enums;
 using Briraria.Platform.Daemon.Example;
 using Briraria.Platform.Daemon.Exceptions;
@@ -46,6 +47,7 @@ public class LibraryTests
 
         Assert.Equal(("Демон", 3), (fromString.Name, fromString.Count));
         Assert.Equal(("Демон", 3), (fromFile.Name, fromFile.Count));
+        Assert.Contains("<Name>Демон</Name>", XmlSerializationHelper.SerializeToXml(sample, new UnicodeEncoding(false, false)));
     }
 
     [Fact]
