@@ -76,7 +76,7 @@ namespace Briraria.Platform.Daemon.Controllers
                 return NotFound();
             }
 
-            var allInstances = virt.Value?.Instances;
+            var allInstances = virt.Value.Instances;
 
             // A host with no instances answers 404, the same as an unknown host, instead of
             // returning an empty list.
@@ -145,7 +145,7 @@ namespace Briraria.Platform.Daemon.Controllers
 
                 if (virt.Value != null)
                 {
-                    var allInstances = virt.Value?.Instances;
+                    var allInstances = virt.Value.Instances;
 
                     if (allInstances is not null && allInstances.Any())
                     {
@@ -213,9 +213,7 @@ namespace Briraria.Platform.Daemon.Controllers
 
             var info = vInstance.Value.VirtualInstance.Info;
 
-            var instanceWithType = FillInstanceModel(virt, vInstance, info, virtHostId);
-
-            modelToView.DaemonInstance = instanceWithType;
+            modelToView.DaemonInstance = FillInstanceModel(virt, vInstance, info, virtHostId);
 
             return modelToView;
         }
@@ -299,8 +297,6 @@ namespace Briraria.Platform.Daemon.Controllers
         [SwaggerOperation(Summary = "Остановить фоновые задачи на виртуальном хосте")]
         public async Task<IActionResult> StopDaemonsOnVirtual([FromQuery] long virtualId, [FromBody] List<string> instancesGUID)
         {
-            var ct = _daemonHost.CancellationToken;
-
             foreach (var iGUID in instancesGUID)
             {
                 // Here VirtualHosts is indexed by its key, while the listing actions match on the
@@ -317,7 +313,7 @@ namespace Briraria.Platform.Daemon.Controllers
 
                 // Only Running or Waiting instances get a stop request. Instances in any other
                 // state are ignored without being logged.
-                if (instanceInfo.DaemonState == Enums.DaemonState.Running || instanceInfo.DaemonState == Enums.DaemonState.Waiting)
+                if (instanceInfo.DaemonState == DaemonState.Running || instanceInfo.DaemonState == DaemonState.Waiting)
                 {
                     await instanceInfo.Instance.StopDaemonAsync();
                 }
@@ -521,8 +517,8 @@ namespace Briraria.Platform.Daemon.Controllers
             return new DaemonSetupConfigVM
             {
                 SetupConfig = setupStr,
-                DefaultConfigTypeName = info.DefaultConfigurationType?.FullName ?? null,
-                JobConfigTypeName = info.JobConfigurationType?.FullName ?? null
+                DefaultConfigTypeName = info.DefaultConfigurationType?.FullName,
+                JobConfigTypeName = info.JobConfigurationType?.FullName
             };
         }
 
@@ -573,8 +569,8 @@ namespace Briraria.Platform.Daemon.Controllers
                 Name = info.Name,
                 DisplayName = vInstance.Value.VirtualInstance.Name,
                 TypeName = info.Type.FullName,
-                DefaultConfigTypeName = info.DefaultConfigurationType?.FullName ?? null,
-                JobConfigTypeName = info.JobConfigurationType?.FullName ?? null,
+                DefaultConfigTypeName = info.DefaultConfigurationType?.FullName,
+                JobConfigTypeName = info.JobConfigurationType?.FullName,
                 Group = info.Group,
                 ConfigProfile = vInstance.Value.VirtualInstance.ConfigProfile,
                 DaemonConfigType = info.DaemonConfigType,
