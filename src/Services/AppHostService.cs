@@ -58,11 +58,9 @@ namespace Briraria.Platform.Daemon.Services
             IEnumerable<IAppHostVirtual?> hosts = Enumerable.Empty<IAppHostVirtual>();
             await InDaemonContextAsync(async context =>
             {
-                var list = await context.AppHostsVirtual
+                hosts = await context.AppHostsVirtual
                     .AsNoTracking()
                     .ToArrayAsync();
-
-                hosts = list;
             });
 
             return hosts;
@@ -172,12 +170,10 @@ namespace Briraria.Platform.Daemon.Services
             IAppHostInstance instance = null;
             await InDaemonContextAsync(async context =>
             {
-                var hostInstance = await context.AppHostInstances
+                instance = await context.AppHostInstances
                     .Where(ahi => ahi.ComputerName == machineName && ahi.InstanceName == instanceName)
                     .AsNoTracking()
                     .FirstOrDefaultAsync();
-
-                instance = hostInstance;
             });
 
             return instance;
@@ -301,10 +297,9 @@ namespace Briraria.Platform.Daemon.Services
             {
                 // FirstAsync throws when no config has this ISN, so a missing config surfaces as
                 // an exception rather than null.
-                var config = await context.AppHostConfigs
+                appHostConfig = await context.AppHostConfigs
                     .FirstAsync(config => config.IsnAppHostConfig == isnAppHostConfig);
 
-                appHostConfig = config;
                 appHostConfig.BindingPort = port;
                 appHostConfig.BindingType = bindingType;
 
@@ -438,12 +433,10 @@ namespace Briraria.Platform.Daemon.Services
             IEnumerable<IAppHostAssignedInstance>? appHostAssignedInstances= null;
             await InDaemonContextAsync(async context =>
             {
-                var list = await context.AppHostAssignedInstances
+                appHostAssignedInstances = await context.AppHostAssignedInstances
                     .Where(inst => inst.IsnAppHostInstance == instanceIsn)
                     .Include(inst => inst.AppHostVirtual)
                     .ToListAsync();
-
-                appHostAssignedInstances = list;
             });
             return appHostAssignedInstances;
         }
@@ -458,11 +451,9 @@ namespace Briraria.Platform.Daemon.Services
             var assignedAppHostCount = 0;
             await InDaemonContextAsync(async context =>
             {
-                var count = await context.AppHostAssignedInstances
+                assignedAppHostCount = await context.AppHostAssignedInstances
                     .Where(inst => inst.IsnAppHostVirtual == virtualHostIsn)
                     .CountAsync();
-
-                assignedAppHostCount = count;
             });
 
             return assignedAppHostCount;
@@ -548,13 +539,11 @@ namespace Briraria.Platform.Daemon.Services
             IEnumerable<IAppHostConfigDaemonType> cfgs = null;
             await InDaemonContextAsync(async context =>
             {
-                var list = await context.AppHostConfigDaemonTypes
+                cfgs = await context.AppHostConfigDaemonTypes
                     .Where(cfg => cfg.IsnAppHostConfig == isnHostConfig)
                     .Include(cfg => cfg.DaemonTypeVersion)
                     .ThenInclude(ver => ver.DaemonType)
                     .ToListAsync();
-                
-                cfgs = list;
             });
 
             return cfgs;
@@ -578,15 +567,15 @@ namespace Briraria.Platform.Daemon.Services
             // them.
             if (pulseCfg == null)
             {
-                var _userid = (await _host.ServicesCollection.DomainService.GetUserIdAsync() ?? 0);
-                var mContextFactory = scopedServiceProvider.GetRequiredService<Platform.Storage.Middleware.IMiddlewareContextFactory>();
-                var _mContext = await mContextFactory.CreateMutationContextAsync(_userid.ToString(), new Dictionary<string, object> { { "VERIFY_RIGHTS", false } });
-                _mContext.SetVerifyRights(false);
+                var userId = await _host.ServicesCollection.DomainService.GetUserIdAsync() ?? 0;
+                var mutationContextFactory = scopedServiceProvider.GetRequiredService<IMiddlewareContextFactory>();
+                var mutationContext = await mutationContextFactory.CreateMutationContextAsync(userId.ToString(), new Dictionary<string, object> { { "VERIFY_RIGHTS", false } });
+                mutationContext.SetVerifyRights(false);
 
                 // Delay is in seconds, as the sweep in HostPulseAsync reads it with
                 // TimeSpan.FromSeconds.
                 pulseCfg = new Settings.Daemon.PulseCfg { Delay = 300 }; //default pulse config
-                await appsettings.SetAsync(pulseCfg, _mContext);
+                await appsettings.SetAsync(pulseCfg, mutationContext);
             }
 
             return pulseCfg;
@@ -596,9 +585,9 @@ namespace Briraria.Platform.Daemon.Services
         /// В транзакции
         /// </summary>
         /// <param name="context">Контекст</param>
-        /// <param name="DbLockKey">Ключ блокировки</param>
+        /// <param name="dbLockKey">Ключ блокировки</param>
         /// <param name="action">Действие</param>
-        private async Task InDaemonTransactionAsync(IDaemonContext context, string DbLockKey, Func<IDbContextTransaction, Task> action)
+        private async Task InDaemonTransactionAsync(IDaemonContext context, string dbLockKey, Func<IDbContextTransaction, Task> action)
         {
             // EF Core's retrying execution strategy does not allow a user-started transaction
             // outside it, so the transaction is opened inside ExecuteAsync. On a transient failure
@@ -613,7 +602,7 @@ namespace Briraria.Platform.Daemon.Services
                 // The named database lock serialises callers that pass the same key for the life
                 // of this transaction. When the lock is not obtained, the action is skipped and
                 // nothing is committed, so callers see their result variable still null.
-                if (await Platform.Storage.Threading.DbLock.GetAsync(context.Database, DbLockKey))
+                if (await Platform.Storage.Threading.DbLock.GetAsync(context.Database, dbLockKey))
                 {
                     try
                     {

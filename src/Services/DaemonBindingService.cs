@@ -139,7 +139,7 @@ namespace Briraria.Platform.Daemon.Services
             {
                 // One shared lock key, so this waits behind every other lock holder that uses the
                 // same key.
-                await InDaemonTransactionAsync(context, $"DaemonInstanceBind_AllBinds", async (transaction) =>
+                await InDaemonTransactionAsync(context, "DaemonInstanceBind_AllBinds", async (transaction) =>
                 {
                     // ExecuteDeleteAsync runs straight in SQL inside the transaction. It bypasses
                     // the change tracker, and no SaveChanges is needed.
@@ -158,12 +158,10 @@ namespace Briraria.Platform.Daemon.Services
             {
                 // No tracking, because the returned entities are used after the scope and its
                 // context are disposed.
-                var data = await context.DaemonInstanceBinds
+                result = await context.DaemonInstanceBinds
                 .AsNoTracking()
                 .Where(bind => bind.IsnAppHostInstance == isnHostInstance)
                 .ToListAsync();
-
-                result = data;
             });
             return result;
         }
@@ -175,7 +173,7 @@ namespace Briraria.Platform.Daemon.Services
             await action(context);
         }
 
-        private async Task InDaemonTransactionAsync(IDaemonContext context, string DbLockKey, Func<IDbContextTransaction, Task> action)
+        private async Task InDaemonTransactionAsync(IDaemonContext context, string dbLockKey, Func<IDbContextTransaction, Task> action)
         {
             // The whole transaction runs inside the execution strategy, so a retry replays the
             // begin, the lock and the action together. The action must be safe to run again.
@@ -184,7 +182,7 @@ namespace Briraria.Platform.Daemon.Services
                 await using var transaction = await context.Database.BeginTransactionAsync();
                 // for daemon, we work with different tables
                 // in different host instances. So we need DB lock.
-                await DbLock.GetAsync(context.Database, DbLockKey, default, 60);
+                await DbLock.GetAsync(context.Database, dbLockKey, default, 60);
                 try
                 {
                     await action(transaction);
