@@ -18,7 +18,6 @@ namespace Briraria.Platform.Daemon.Services
 	{
 		private IAppHostService _appHostService;
 		private IDaemonConfigurationService _configurationService;
-		private IDaemonHost _daemonHost;
 		private IDaemonInteractionService _interactionService;
 		private ILogger<DaemonExportInfoService> _logger;
 		private IServiceScopeFactory _scopeFactory;
@@ -80,8 +79,8 @@ namespace Briraria.Platform.Daemon.Services
 
 						foreach (DaemonTypeInfo exportDaemon in data.Daemons)
 						{
-							IEnumerable<DaemonInfoVM>? daemon = await _interactionService.GetAllDaemonInstancesFromHostAsync(appHostId, exportDaemon.TypeName);
-							if (daemon.Any() == false)
+							IEnumerable<DaemonInfoVM>? daemons = await _interactionService.GetAllDaemonInstancesFromHostAsync(appHostId, exportDaemon.TypeName);
+							if (daemons.Any() == false)
 							{
 								_logger.LogInformation($"ФЗ \"{exportDaemon.TypeName}\" не обнаружены на {virtualHost.DisplayName} хост {appHostId}");
 								continue;
@@ -91,8 +90,8 @@ namespace Briraria.Platform.Daemon.Services
 							// config profile was selected and that belong to this domain are kept.
 							// A type with instances on the host but none matching adds nothing and
 							// logs nothing.
-							daemon = daemon.Where(d => exportDaemon.Profiles.Any(appHostIsn => appHostIsn == d.DaemonInstance.ConfigProfile) && d.DaemonInstance.VirtualHostInstanceId == exportVirtHost.VirtualHostId);
-							appHostDaemons.AddRange(daemon);
+							daemons = daemons.Where(d => exportDaemon.Profiles.Any(profile => profile == d.DaemonInstance.ConfigProfile) && d.DaemonInstance.VirtualHostInstanceId == exportVirtHost.VirtualHostId);
+							appHostDaemons.AddRange(daemons);
 						}
 
 						foreach (DaemonInfoVM daemon in appHostDaemons)
@@ -157,11 +156,11 @@ namespace Briraria.Platform.Daemon.Services
 		{
 			try
 			{
-				IEnumerable<IAppHostVirtual> vituralHosts = await _appHostService.GetListAppHostsAsync();
-				if (!vituralHosts.Any() || vituralHosts.Count() == 0)
+				IEnumerable<IAppHostVirtual> virtualHosts = await _appHostService.GetListAppHostsAsync();
+				if (!virtualHosts.Any() || virtualHosts.Count() == 0)
 					throw new Exception("Не обнаружено доменов");
 
-				return vituralHosts.FirstOrDefault(host => host.IsnAppHostVirtual == hostIsn);
+				return virtualHosts.FirstOrDefault(host => host.IsnAppHostVirtual == hostIsn);
 			}
 			catch (Exception exception)
 			{
