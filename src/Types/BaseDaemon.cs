@@ -96,9 +96,7 @@ public abstract class BaseDaemon : IDaemon
         CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         WaiterCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken.Token);
 
-        DateTime now = DateTime.Now;
-
-		CurrentInstance.LastLaunchDate = now;
+		CurrentInstance.LastLaunchDate = DateTime.Now;
 		// Run is async void and not awaited, so StartDaemonAsync returns as soon as work is
 		// scheduled, and exceptions must be handled inside Run.
 		Run();
@@ -181,7 +179,7 @@ public abstract class BaseDaemon : IDaemon
 			CurrentInstance.CurrentErrorMessage = ex.Message;
 			CurrentInstance.DaemonState = DaemonState.Error;
 		}
-		catch (DaemonCancelException k)
+		catch (DaemonCancelException)
 		{
 			using (GetLogContext(userId))
 			{
@@ -191,7 +189,7 @@ public abstract class BaseDaemon : IDaemon
 			CurrentInstance.DaemonState = DaemonState.Stopped;
 			MarkInfoMessage(Resources.DaemonCancelMessage ?? "");
 		}
-		catch (Exception k) when (k.InnerException is DaemonCancelException)
+		catch (Exception ex) when (ex.InnerException is DaemonCancelException)
 		{
 			using (GetLogContext(userId))
 			{
@@ -245,7 +243,7 @@ public abstract class BaseDaemon : IDaemon
 				ResetInstance();
 			}
 		}
-        catch (DBLockException ex)
+        catch (DBLockException)
         {
 			using (GetLogContext(userId))
 			{
@@ -268,7 +266,7 @@ public abstract class BaseDaemon : IDaemon
 		{
 			using (GetLogContext(userId))
 			{
-				LogErrorWithContext($"Необработанное исключение при выполнении фоновой задачи: {ex.ToString()}", userId);
+				LogErrorWithContext($"Необработанное исключение при выполнении фоновой задачи: {ex}", userId);
 			}
 			
 			CurrentInstance.CurrentErrorMessage = ex.Message;
