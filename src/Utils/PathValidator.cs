@@ -9,7 +9,7 @@ public static class PathValidator
     /// <summary>
     /// Control codes 0 through 31 are added to the listed codes.
     /// </summary>
-    public static readonly IReadOnlyCollection<char> InvalidPathChars = new int[] { 34, 60, 62, 124 }
+    public static readonly IReadOnlyCollection<char> InvalidPathChars = new int[] { '"', '<', '>', '|' }
         .Concat(Enumerable.Range(0, 32))
         .Select(x => (char)x)
         .ToList();
@@ -18,7 +18,7 @@ public static class PathValidator
     /// Must stay below InvalidPathChars, because static fields initialize in text order and this
     /// one reads it.
     /// </summary>
-    public static readonly IReadOnlyCollection<char> InvalidFileNameChars = new int[] { 58, 42, 63, 92, 47 }
+    public static readonly IReadOnlyCollection<char> InvalidFileNameChars = new int[] { ':', '*', '?', '\\', '/' }
         .Select(x => (char)x)
         .Concat(InvalidPathChars)
         .ToList();

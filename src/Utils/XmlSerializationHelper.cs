@@ -97,14 +97,13 @@ namespace Briraria.Platform.Daemon.Utils
 
       public static void SerializeToStream(object o, Stream stream, XmlSerializerNamespaces xsn, Encoding encoding, XmlSerializer serializer)
       {
-         Stream strm = stream;
 		   XmlWriterSettings settings = new XmlWriterSettings();
 			// A parameterless UTF8Encoding writes no byte order mark. A null encoding therefore
 			// gives UTF-8 without one.
 			settings.Encoding = encoding ?? new UTF8Encoding();
          // The default XmlWriterSettings leave the caller's stream open when the writer is
          // disposed. SerializeToXml relies on this to read the MemoryStream back.
-         using (XmlWriter writer = XmlWriter.Create(strm, settings))
+         using (XmlWriter writer = XmlWriter.Create(stream, settings))
          {
             if (xsn == null)
             {
