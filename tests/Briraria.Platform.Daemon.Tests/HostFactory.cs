@@ -67,7 +67,8 @@ public class HostFactory : WebApplicationFactory<Program>
     }
 
     /// <summary>
-    /// Starts the program and waits until its host has built its virtual hosts and sent its first pulse.
+    /// Starts the program and waits until its host has built its virtual hosts and finished its first pulse, which
+    /// stores the default pulse settings.
     /// </summary>
     public async Task<HostFactory> StartAsync()
     {
@@ -79,6 +80,11 @@ public class HostFactory : WebApplicationFactory<Program>
         await WaitUntil(() => DaemonHost.Config.State == DaemonHostState.Running);
         var hosts = Services.GetRequiredService<Interfaces.Services.IAppHostService>();
         while (!(await hosts.GetRunningAppHostConfigsAsync()).Any(c => c.IsnAppHostConfig == DaemonHost.HostConfig.IsnAppHostConfig))
+        {
+            await Task.Delay(100);
+        }
+        var settings = Services.GetRequiredService<AppSettings.IAppSettingsService>();
+        while (await settings.GetAsync<Settings.Daemon.PulseCfg>() == null)
         {
             await Task.Delay(100);
         }

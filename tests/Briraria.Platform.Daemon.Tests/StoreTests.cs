@@ -76,13 +76,13 @@ public class StoreTests : IAsyncLifetime
     public async Task HostPulse_KeepsOnePulseRow_AndMarksHostsSilentPastTheDelayInactive_RemovingTheirBindings()
     {
         var own = _host.DaemonHost.HostConfig.IsnAppHostConfig.Value;
+        Assert.Equal(300, (await Service<IAppSettingsService>().GetAsync<PulseCfg>()).Delay);
         var (other, otherConfig) = await OtherHostAsync("silent", StatusType.Active);
         var daemon = _host.Instance<RepeatingDaemon>().VirtualInstance.IsnDaemonInstance;
         await Service<IDaemonBindingService>().PulseDaemonBinding(daemon, other.IsnAppHostInstance.Value, "task");
         Assert.Equal(2, (await AppHosts.GetRunningAppHostConfigsAsync()).Count());
 
         await AppHosts.HostPulseAsync(own, "run", StatusType.Active, "");
-        Assert.Equal(300, (await Service<IAppSettingsService>().GetAsync<PulseCfg>()).Delay);
         Assert.Equal(2, (await AppHosts.GetRunningAppHostConfigsAsync()).Count());
 
         await Service<IAppSettingsService>().SetAsync(new PulseCfg { Delay = 1 }, null);
