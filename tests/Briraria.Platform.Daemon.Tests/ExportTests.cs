@@ -126,6 +126,7 @@ public class ExportTests : IAsyncLifetime
         await HostFactory.WaitUntil(() => daemon.DaemonState == DaemonState.Stopped);
 
         var repeating = _second.Instance<RepeatingDaemon>();
+        await HostFactory.WaitUntil(() => _first.Instance<RepeatingDaemon>().DaemonState == DaemonState.Waiting);
         await Interaction.StopDaemonsOnVirtualAsync(vhost, [_first.Instance<RepeatingDaemon>().GUID]);
         await HostFactory.WaitUntil(() => _first.Instance<RepeatingDaemon>().DaemonState == DaemonState.Stopped);
         var last = _first.Instance<RepeatingDaemon>().CurrentMessage;
